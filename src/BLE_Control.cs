@@ -12,7 +12,6 @@ using Windows.Security.Cryptography;
 using System.Net.NetworkInformation;
 using System.Windows.Forms;
 using System.Diagnostics.Eventing.Reader;
-using Windows.Foundation.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices.WindowsRuntime;
 
@@ -821,6 +820,13 @@ namespace BLELib
             DeviceWatcher.Start();
 
 
+        }
+        /// <summary>
+        /// 停止监测设备信息
+        /// </summary>
+        public void StopBleDeviceWatcher()
+        {
+            DeviceWatcher.Stop();
         }
 
         /// <summary>
