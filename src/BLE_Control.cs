@@ -947,8 +947,8 @@ namespace BLELib
         {
             // Read, write and notify often refer to the same characteristic object. The CCCD is
             // then cleared and the handler removed more than once, and removing it again does
-            // nothing. Only the current CurID slot is unhooked.
-            GattCharacteristic[] temp = new GattCharacteristic[3] { gattCharacteristicRead[CurID], gattCharacteristicWrite[CurID], gattCharacteristicNotify[CurID] };
+            // nothing. Every slot is unhooked.
+            GattCharacteristic[] temp = gattCharacteristicRead.Concat(gattCharacteristicWrite).Concat(gattCharacteristicNotify).ToArray();
             foreach (GattCharacteristic characteristic in temp)
             {
                 if (characteristic != null)
