@@ -14,7 +14,7 @@ namespace Windows.Storage.Streams
     }
 
     /// <summary>
-    /// A buffer holding a copy of the bytes it was made from.
+    /// A buffer over the bytes it was made from; CopyToByteArray hands out a copy.
     /// </summary>
     internal class ByteBuffer : IBuffer
     {
@@ -22,7 +22,7 @@ namespace Windows.Storage.Streams
 
         internal ByteBuffer(byte[] bytes)
         {
-            Bytes = (byte[])bytes.Clone();
+            Bytes = bytes;
         }
     }
 }
