@@ -146,6 +146,15 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
             }
         }
 
+        /// <summary>
+        /// Reads, writes and CCCD writes go over the radio: the device answers a few milliseconds
+        /// later, on another thread.
+        /// </summary>
+        static Task<T> OverTheRadio<T>(Func<T> answer)
+        {
+            return Task.Delay(5).ContinueWith(delay => answer());
+        }
+
         public Task<GattDescriptorsResult> GetDescriptorsAsync(BluetoothCacheMode cacheMode)
         {
             return Task.FromResult(new GattDescriptorsResult() { Status = GattCommunicationStatus.Success });
@@ -153,20 +162,26 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
 
         public Task<GattReadResult> ReadValueAsync(BluetoothCacheMode cacheMode)
         {
-            return Task.FromResult(new GattReadResult() { Status = GattCommunicationStatus.Success, Value = Value.AsBuffer() });
+            return OverTheRadio(() => new GattReadResult() { Status = GattCommunicationStatus.Success, Value = Value.AsBuffer() });
         }
 
         public Task<GattWriteResult> WriteValueWithResultAsync(IBuffer value, GattWriteOption writeOption)
         {
             CryptographicBuffer.CopyToByteArray(value, out byte[] bytes);
-            Value = bytes;
-            return Task.FromResult(new GattWriteResult() { Status = GattCommunicationStatus.Success });
+            return OverTheRadio(() =>
+            {
+                Value = bytes;
+                return new GattWriteResult() { Status = GattCommunicationStatus.Success };
+            });
         }
 
         public Task<GattCommunicationStatus> WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue clientCharacteristicConfigurationDescriptorValue)
         {
-            Cccd = clientCharacteristicConfigurationDescriptorValue;
-            return Task.FromResult(GattCommunicationStatus.Success);
+            return OverTheRadio(() =>
+            {
+                Cccd = clientCharacteristicConfigurationDescriptorValue;
+                return GattCommunicationStatus.Success;
+            });
         }
     }
 }
