@@ -405,9 +405,9 @@ namespace BLELib
                     StatusCode = 0,
                     StatusMessage = txt
                 });
-                // The async chain is blocked on with Wait(). If a caller with a synchronization
-                // context runs this, continuations that need that context can deadlock.
-                Task<bool> ble_Sevice_result = GetDeviceServices(strDeviceId);
+                // The async chain runs on the thread pool and is blocked on with Wait(), so a
+                // caller with a synchronization context (a UI thread) does not deadlock.
+                Task<bool> ble_Sevice_result = Task.Run(() => GetDeviceServices(strDeviceId));
                 ble_Sevice_result.Wait();
                 BLEStatusEvent?.Invoke(publishStr, new BLEDevice()
                 {
@@ -429,7 +429,7 @@ namespace BLELib
                     });
 
                     //获取特征，并订阅通知
-                    Task<bool> ble_result = GetServiceAsync();
+                    Task<bool> ble_result = Task.Run(() => GetServiceAsync());
                     ble_result.Wait();
                     result = ble_result.Result;
                 }
@@ -457,7 +457,7 @@ namespace BLELib
             bool result = false;
             try
             {
-                Task<bool> ble_result = GetCharacteristicAsync();
+                Task<bool> ble_result = Task.Run(() => GetCharacteristicAsync());
                 ble_result.Wait();
                 result = ble_result.Result;
                 //如果找到对应的GATT特征
@@ -471,14 +471,14 @@ namespace BLELib
                         StatusMessage = "特征获取成功！"
                     });
                     //获取特征操作状态
-                    Task<bool> bleResult = getDataOpera();
+                    Task<bool> bleResult = Task.Run(() => getDataOpera());
                     bleResult.Wait();
                     result = bleResult.Result;
 
                 }
                 if (result)
                 {
-                    HookNotify().Wait();
+                    Task.Run(() => HookNotify()).Wait();
                     BLEStatusEvent?.Invoke(publishStr, new BLEDevice()
                     {
                         OperationCode = 1,
@@ -1151,7 +1151,7 @@ namespace BLELib
         /// <returns></returns>
         public bool CloseBLE()
         {
-            Task<bool> result = Close();
+            Task<bool> result = Task.Run(() => Close());
             result.Wait();
             return result.Result;
         }
@@ -1185,7 +1185,7 @@ namespace BLELib
         {
             try
             {
-                Task<string> result = ReadData(0);
+                Task<string> result = Task.Run(() => ReadData(0));
                 result.Wait();
                 return result.Result;
             }
@@ -1287,7 +1287,7 @@ namespace BLELib
         {
             try
             {
-                Task<bool> writeResult = WriteData(str, 0);
+                Task<bool> writeResult = Task.Run(() => WriteData(str, 0));
                 writeResult.Wait();
                 return writeResult.Result;
             }

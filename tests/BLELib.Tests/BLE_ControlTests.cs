@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using BLELib;
 using Windows.Devices.Bluetooth;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
@@ -60,18 +61,48 @@ namespace BLELib.Tests
             return reports.Any(r => r.StatusMessage == message);
         }
 
+        /// <summary>
+        /// Runs call on a thread that, like a Windows Forms UI thread, has a synchronization context
+        /// and is blocked while call runs. False when call has not returned within five seconds.
+        /// </summary>
+        static bool ReturnsOnUiThread(Action call)
+        {
+            var thread = new Thread(() =>
+            {
+                SynchronizationContext.SetSynchronizationContext(new BlockedUiContext());
+                call();
+            }) { IsBackground = true };
+            thread.Start();
+            return thread.Join(5000);
+        }
+
+        /// <summary>
+        /// What is posted to a UI thread that is blocked in a call does not run.
+        /// </summary>
+        class BlockedUiContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback d, object state)
+            {
+            }
+        }
+
         [Fact]
         public void StartMatchPairsConnectsAndSubscribesTheNamedDevice()
         {
             ConnectDevice("B");
+            BLE_Control ble = Library();
 
-            Library().StartMatch("A,B");
+            ble.StartMatch("A,B");
 
             Assert.Equal(1, reports.Last().StatusCode);
             Assert.Equal("找到设备并且停止搜索,找到的设备编号：1", reports.Last().StatusMessage);
             Assert.True(device.DeviceInformation.Pairing.IsPaired);
             Assert.Equal(GattClientCharacteristicConfigurationDescriptorValue.Notify, data.Cccd);
             Assert.Equal(GattClientCharacteristicConfigurationDescriptorValue.Notify, battery.Cccd);
+
+            bool matched = false;
+            Assert.True(ReturnsOnUiThread(() => matched = ble.MatchDeviceState()));
+            Assert.True(matched);
         }
 
         [Fact]
@@ -128,7 +159,9 @@ namespace BLELib.Tests
             BLE_Control ble = Connected("readable");
             data.Value = new byte[] { 0x01, 0xA2 };
 
-            Assert.Equal("01 A2", ble.ReadBLE());
+            string read = null;
+            Assert.True(ReturnsOnUiThread(() => read = ble.ReadBLE()));
+            Assert.Equal("01 A2", read);
 
             Assert.Equal("", Library().ReadBLE());
             Assert.True(Reported("未找到可读取的特征"));
@@ -139,7 +172,9 @@ namespace BLELib.Tests
         {
             BLE_Control ble = Connected("writable");
 
-            Assert.True(ble.WriteBLE("01 a2"));
+            bool written = false;
+            Assert.True(ReturnsOnUiThread(() => written = ble.WriteBLE("01 a2")));
+            Assert.True(written);
             Assert.Equal(new byte[] { 0x01, 0xA2 }, data.Value);
 
             Assert.False(ble.WriteBLE(""));
@@ -153,7 +188,9 @@ namespace BLELib.Tests
         {
             BLE_Control ble = Connected("closable");
 
-            Assert.True(ble.CloseBLE());
+            bool closed = false;
+            Assert.True(ReturnsOnUiThread(() => closed = ble.CloseBLE()));
+            Assert.True(closed);
             Assert.Equal(GattClientCharacteristicConfigurationDescriptorValue.None, data.Cccd);
             Assert.Equal(GattClientCharacteristicConfigurationDescriptorValue.None, battery.Cccd);
             data.Send(new byte[] { 0x15 });
