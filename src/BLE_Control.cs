@@ -357,9 +357,8 @@ namespace BLELib
         public bool MatchDeviceState()
         {
             bool result = false;          
-            // Each service slot runs in turn. A failed characteristic step stops the loop. A
-            // failed service step only moves on to the next slot, and result keeps the value from
-            // the last pass.
+            // Each service slot runs in turn. A failed service or characteristic step stops the
+            // loop, as both slots are needed.
             for (int i = 0; i < serviceGuid.Count(); i++)
             {
                 CurID = i;
@@ -371,6 +370,10 @@ namespace BLELib
                     {
                         break;
                     }
+                }
+                else
+                {
+                    break;
                 }
 
 

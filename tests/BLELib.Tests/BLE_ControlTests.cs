@@ -124,6 +124,14 @@ namespace BLELib.Tests
             Library().StartMatch("notifyless");
             Assert.True(Reported("该特征不支持任何操作或缺少操作"));
             Assert.DoesNotContain(reports, r => r.StatusCode == 1);
+
+            reports.Clear();
+            device = new BluetoothLEDevice("battery-only", "battery-only", true, true,
+                new GattDeviceService(new Guid("0000180f-0000-1000-8000-00805f9b34fb"), battery));
+            device.Connect();
+            Library().StartMatch("battery-only");
+            Assert.True(Reported("没有找到服务"));
+            Assert.DoesNotContain(reports, r => r.StatusCode == 1);
         }
 
         [Fact]
