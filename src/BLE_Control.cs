@@ -481,7 +481,10 @@ namespace BLELib
                 }
                 if (result)
                 {
-                    Task.Run(() => HookNotify()).Wait();
+                    result = Task.Run(() => HookNotify()).Result;
+                }
+                if (result)
+                {
                     BLEStatusEvent?.Invoke(publishStr, new BLEDevice()
                     {
                         OperationCode = 1,
@@ -966,7 +969,7 @@ namespace BLELib
         /// 订阅读取特征的通知
         /// </summary>
         /// <returns></returns>
-        private async Task HookNotify()
+        private async Task<bool> HookNotify()
         {
             GattCharacteristicProperties properties;
             properties = ble_Characteristic[CurID].CharacteristicProperties;
@@ -1026,7 +1029,9 @@ namespace BLELib
                         StatusMessage = ex.Message
                     });
                 }
+                return status == GattCommunicationStatus.Success;
             }
+            return false;
         }
         /// <summary>
         /// 特征值改变Notify
