@@ -379,8 +379,10 @@ namespace BLELib
 
             }
             
-            // This runs even when matching failed, and it runs again on each call. Repeated
-            // matches attach the handler more than once, and ble_Device must not be null here.
+            // This runs even when matching failed, and it runs again on each call. The handler is
+            // taken off first so that repeated matches attach it once. ble_Device must not be null
+            // here.
+            ble_Device.ConnectionStatusChanged -= ble_Device_ConnectionStatusChanged;
             ble_Device.ConnectionStatusChanged += ble_Device_ConnectionStatusChanged;
             BLEStatusEvent?.Invoke(publishStr, new BLEDevice()
             {
