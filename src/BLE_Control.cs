@@ -366,12 +366,8 @@ namespace BLELib
                 if (result == true)
                 {
                     result = MatchCharacteristic();
-                    if (result == false)
-                    {
-                        break;
-                    }
                 }
-                else
+                if (result == false)
                 {
                     break;
                 }
