@@ -404,8 +404,8 @@ namespace BLELib
                 });
                 // The async chain runs on the thread pool and is blocked on with Wait(), so a
                 // caller with a synchronization context (a UI thread) does not deadlock.
-                Task<bool> ble_Sevice_result = Task.Run(() => GetDeviceServices(strDeviceId));
-                ble_Sevice_result.Wait();
+                Task<bool> ble_Service_result = Task.Run(() => GetDeviceServices(strDeviceId));
+                ble_Service_result.Wait();
                 BLEStatusEvent?.Invoke(publishStr, new BLEDevice()
                 {
                     OperationCode = 1,
@@ -413,7 +413,7 @@ namespace BLELib
                     StatusCode = 0,
                     StatusMessage = "GetDeviceServices后"
                 });
-                result = ble_Sevice_result.Result;
+                result = ble_Service_result.Result;
                 //如果找到对应的GATT服务
                 if (result)
                 {
@@ -468,7 +468,7 @@ namespace BLELib
                         StatusMessage = "特征获取成功！"
                     });
                     //获取特征操作状态
-                    Task<bool> bleResult = Task.Run(() => getDataOpera());
+                    Task<bool> bleResult = Task.Run(() => GetCharacteristicOperations());
                     bleResult.Wait();
                     result = bleResult.Result;
 
@@ -513,10 +513,10 @@ namespace BLELib
                 DeviceAccessStatus result = await ble_Service[CurID].RequestAccessAsync();
                 if (result == DeviceAccessStatus.Allowed)
                 {
-                    GattCharacteristicsResult result1 = await ble_Service[CurID].GetCharacteristicsAsync(BluetoothCacheMode.Cached);
-                    if (result1.Status == GattCommunicationStatus.Success)
+                    GattCharacteristicsResult characteristicsResult = await ble_Service[CurID].GetCharacteristicsAsync(BluetoothCacheMode.Cached);
+                    if (characteristicsResult.Status == GattCommunicationStatus.Success)
                     {
-                        foreach (var item in result1.Characteristics)
+                        foreach (var item in characteristicsResult.Characteristics)
                         {
                             // As with services, the match is by lowercase GUID string, and
                             // characteristicGuid[i] belongs with serviceGuid[i].
@@ -528,7 +528,7 @@ namespace BLELib
                     }
                     else
                     {
-                        String text = "特征值获取失败" + result1.Status.ToString();
+                        String text = "特征值获取失败" + characteristicsResult.Status.ToString();
                         BLEStatusEvent?.Invoke(publishStr, new BLEDevice()
                         {
                             OperationCode = 1,
@@ -833,7 +833,7 @@ namespace BLELib
         /// 获取构建的特征
         /// </summary>
         /// <returns></returns>
-        private async Task<bool> getDataOpera()
+        private async Task<bool> GetCharacteristicOperations()
         {
             bool result = false;
             try
@@ -948,8 +948,8 @@ namespace BLELib
             // Read, write and notify often refer to the same characteristic object. The CCCD is
             // then cleared and the handler removed more than once, and removing it again does
             // nothing. Every slot is unhooked.
-            GattCharacteristic[] temp = gattCharacteristicRead.Concat(gattCharacteristicWrite).Concat(gattCharacteristicNotify).ToArray();
-            foreach (GattCharacteristic characteristic in temp)
+            GattCharacteristic[] characteristics = gattCharacteristicRead.Concat(gattCharacteristicWrite).Concat(gattCharacteristicNotify).ToArray();
+            foreach (GattCharacteristic characteristic in characteristics)
             {
                 if (characteristic != null)
                 {
@@ -1036,16 +1036,16 @@ namespace BLELib
         {
             int index = -1;
             //注意字符串的定义 索引非0 还是非1
-            foreach (var vv in characteristicGuid)
+            foreach (var guid in characteristicGuid)
             {
                 // Both checks need the UUID to be in characteristicGuid and also need BLE_Info to
                 // return the expected name. A UUID that matches but has another name leaves index
                 // at -1 and is reported as unknown.
-                if (vv == sender.Uuid.ToString() && BLE_Info.GetCharacteristicName(sender) == "65521")
+                if (guid == sender.Uuid.ToString() && BLE_Info.GetCharacteristicName(sender) == "65521")
                 {
                     index = 0;
                 }
-                else if(vv==sender.Uuid.ToString() && BLE_Info.GetCharacteristicName(sender) == "BatteryLevel")
+                else if(guid==sender.Uuid.ToString() && BLE_Info.GetCharacteristicName(sender) == "BatteryLevel")
                 {
                     index = 1;
                 }
@@ -1075,25 +1075,25 @@ namespace BLELib
                         // that supports only Indicate gets the status message and its data is
                         // dropped.
                         CryptographicBuffer.CopyToByteArray(args.CharacteristicValue, out byte[] data);
-                        string txt1 = BitConverter.ToString(data).Replace('-', ' ');                        
+                        string hexText = BitConverter.ToString(data).Replace('-', ' ');                        
                         if (index == 0)
                         {    //返回UUID为0xFFF1特征的值
                             // The hex text puts two characters and one space per byte, so
                             // Substring(1, 1) is the low nibble of the first byte only. Example:
                             // first byte 0x15 gives text "15 ..." and report_id 5.
-                            int report_id = Convert.ToInt32(txt1.Substring(1, 1), 16);                            
+                            int report_id = Convert.ToInt32(hexText.Substring(1, 1), 16);                            
                             int staCode = 0;
                             if (report_id == 0X05)
                             {
                                 // Report 5 always maps to 0x500 whatever follows the first byte.
                                 // Report ids other than 5 and 6 raise no event at all.
                                 staCode = 0X500; 
-                                String txt = "收到Notify 65521 report_id=5的通知:" + txt1;
+                                String txt = "收到Notify 65521 report_id=5的通知:" + hexText;
                                 BLEStatusEvent?.Invoke(publishStr, new BLEDevice()
                                 {
                                     OperationCode = 1,
                                     DeviceName = strDeviceName,
-                                    Data = txt1,
+                                    Data = hexText,
                                     StatusCode = staCode,
                                     StatusMessage = txt
                                 });
@@ -1105,17 +1105,17 @@ namespace BLELib
                                 // Characters 9 and 10 are the fourth byte in the "XX XX XX XX"
                                 // text (byte n starts at 3*n). This throws when the notification
                                 // is shorter than four bytes.
-                                int sub_reportid = Convert.ToInt32(txt1.Substring(9, 2), 16); //获取子报文表示符
+                                int sub_reportid = Convert.ToInt32(hexText.Substring(9, 2), 16); //获取子报文表示符
                                 // Report 6 status codes are 0x600 plus the sub id. Example: sub id
                                 // 0x03 gives 0x603. They go out on BLEMessageEvent, not
                                 // BLEStatusEvent.
                                 staCode = offsetValue + sub_reportid;
-                                String txt = "收到Notify 65521 report_id=6的通知:" + txt1;
+                                String txt = "收到Notify 65521 report_id=6的通知:" + hexText;
                                 BLEMessageEvent?.Invoke(publishStr, new BLEDevice()
                                 {
                                     OperationCode = 1,
                                     DeviceName = strDeviceName,
-                                    Data = txt1,
+                                    Data = hexText,
                                     StatusCode = staCode,
                                     StatusMessage = txt
                                 });
@@ -1123,12 +1123,12 @@ namespace BLELib
                         }
                         else if(index==1)
                         {//返回UUID为0x2A19特征的值
-                            string txt = "收到Notify BatteryLevel通知:"+txt1;
+                            string txt = "收到Notify BatteryLevel通知:"+hexText;
                             BLEStatusEvent?.Invoke(publishStr, new BLEDevice()
                             {
                                 OperationCode = 1,
                                 DeviceName = strDeviceName,
-                                Data = txt1,
+                                Data = hexText,
                                 StatusCode = 0X10,
                                 StatusMessage = txt
                             });
@@ -1396,7 +1396,8 @@ namespace BLELib
                 }
                 GattWriteResult result;
                 // With-response is preferred when it is supported. Otherwise the characteristic
-                // was kept only for WriteWithoutResponse, as getDataOpera requires one of the two.
+                // was kept only for WriteWithoutResponse, as GetCharacteristicOperations requires
+                // one of the two.
                 if (gattCharacteristicWrite[x].CharacteristicProperties.HasFlag(GattCharacteristicProperties.Write))
                 {
                     result = await gattCharacteristicWrite[x].WriteValueWithResultAsync(buffer, GattWriteOption.WriteWithResponse);
