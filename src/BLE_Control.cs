@@ -163,8 +163,7 @@ namespace BLELib
                     ble_Device = bleDevice;
                     // This only checks that at least one GATT service exists. The service for the
                     // current slot is looked up afterwards by GetServiceAsync.
-                    bool service = await getService();
-                    return service;
+                    return await getService();
 
                 }
                 else
@@ -853,7 +852,7 @@ namespace BLELib
                 presentationFormat = null;
                 // A presentation format is used only when there is exactly one. With none or
                 // several, it stays null for ReadData.
-                if (ble_Characteristic[CurID].PresentationFormats.Count > 0 && ble_Characteristic[CurID].PresentationFormats.Count == 1)
+                if (ble_Characteristic[CurID].PresentationFormats.Count == 1)
                 {
                     presentationFormat = ble_Characteristic[CurID].PresentationFormats[0];
                 }
@@ -965,8 +964,7 @@ namespace BLELib
         /// <returns></returns>
         private async Task<bool> HookNotify()
         {
-            GattCharacteristicProperties properties;
-            properties = ble_Characteristic[CurID].CharacteristicProperties;
+            GattCharacteristicProperties properties = ble_Characteristic[CurID].CharacteristicProperties;
             // When both are supported, Indicate wins. Characteristic_ValueChanged decodes payloads
             // only for Notify-capable characteristics, so those values are still parsed.
             if (properties.HasFlag(GattCharacteristicProperties.Notify) || properties.HasFlag(GattCharacteristicProperties.Indicate))
@@ -1056,8 +1054,7 @@ namespace BLELib
                 // custom data characteristic and 1 is the battery level.
                 if (ble_Characteristic[index] != null)
                 {
-                    GattCharacteristicProperties properties;
-                    properties = ble_Characteristic[index].CharacteristicProperties;
+                    GattCharacteristicProperties properties = ble_Characteristic[index].CharacteristicProperties;
                     if (properties.HasFlag(GattCharacteristicProperties.Indicate))
                     {
                         BLEStatusEvent?.Invoke(publishStr, new BLEDevice()
