@@ -15,7 +15,7 @@ namespace BLELib.Example
         {
             Console.OutputEncoding = new UTF8Encoding(false);
 
-            // 1. The device: data service 0xFFF0/0xFFF1 and battery service 0x180F/0x2A19, connected.
+            // The device: data service 0xFFF0/0xFFF1 and battery service 0x180F/0x2A19, connected.
             var data = new GattCharacteristic(new Guid("0000fff1-0000-1000-8000-00805f9b34fb"),
                 GattCharacteristicProperties.Read | GattCharacteristicProperties.Write | GattCharacteristicProperties.Notify);
             var battery = new GattCharacteristic(new Guid("00002a19-0000-1000-8000-00805f9b34fb"),
@@ -30,24 +30,24 @@ namespace BLELib.Example
             ble.BLEMessageEvent += Print;
             ble.StartMatch(device.Name);
 
-            // 2. Notifications: report 5, report 6 with sub id 0x03, and a battery level of 100.
+            // Notifications: report 5, report 6 with sub id 0x03, and a battery level of 100.
             data.Send(new byte[] { 0x15, 0x01 });
             data.Send(new byte[] { 0x06, 0x00, 0x00, 0x03 });
             battery.Send(new byte[] { 0x64 });
 
-            // 3. Write.
+            // Write.
             Console.WriteLine("WriteBLE: " + ble.WriteBLE("01 a2"));
             Console.WriteLine("device received: " + BitConverter.ToString(data.Value).Replace('-', ' '));
 
-            // 4. Read.
+            // Read.
             data.Value = new byte[] { 0x12, 0x34 };
             Console.WriteLine("ReadBLE: " + ble.ReadBLE());
 
-            // 5. The device disconnects and connects again.
+            // The device disconnects and connects again.
             device.Disconnect();
             device.Connect();
 
-            // 6. Close.
+            // Close.
             Console.WriteLine("CloseBLE: " + ble.CloseBLE());
         }
 
